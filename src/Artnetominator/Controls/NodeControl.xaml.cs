@@ -1,4 +1,4 @@
-using LE2.Model.Artnet.ArtnetServer;
+using static LE2.Model.Artnet.ArtnetServer;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;

@@ -180,7 +180,7 @@ namespace Artnetominator.Controls
             int index = universeDMXDataControl.SelectedIndex;
             // The history shown is that of the selected channel in the current universe;
             // m_curUniverseStats must be set before any call here.
-            historyControl.setHistory(m_curUniverseStats.histories[index], index);
+            historyControl.setFormula(m_curUniverseStats.histories[index]);
         }
 
         //===========================================================================
@@ -194,7 +194,7 @@ namespace Artnetominator.Controls
             universeDetailsControl.update(m_server.Net, m_curUniverseStats, m_server.InputSubnet);
             universeDMXDataControl.update(m_curUniverseStats);
             nodesControl.update();
-            historyControl.update();
+            historyControl.refreshValues();
 
             // The error overlay spans the whole grid and covers the other controls while the
             // server reports errors.

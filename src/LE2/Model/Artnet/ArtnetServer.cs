@@ -1161,7 +1161,7 @@ namespace LE2.Model.Artnet {
 
             // The bind index is part of the node key, so one device with several bound interfaces
             // shows up as separate nodes.
-            byte bindIndex = (data.Length >= ARTNET_BINDINDEX_OFFSET) ? data[ARTNET_BINDINDEX_OFFSET] : (byte)0;
+            byte bindIndex = (data.Length > ARTNET_BINDINDEX_OFFSET) ? data[ARTNET_BINDINDEX_OFFSET] : (byte)0;
 
             ArtnetServerNode node = getServerNodeByIp(ip, longname, bindIndex);
             // Manual entries keep their saved settings; poll replies never overwrite them.

@@ -1,0 +1,6 @@
+namespace Artnetominator {
+	using System.Windows;
+
+	public partial class App : Application {
+	}
+}
