@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using LE.Model;
@@ -30,12 +31,45 @@ sealed class Harness : IDisposable
     public Harness()
     {
         Manager.scanForAdapters();
-        Server.Port = Interlocked.Increment(ref s_nextPort);
+        Server.Port = NextPort();
+    }
+
+    public static int NextPort()
+    {
+        return Interlocked.Increment(ref s_nextPort);
     }
 
     public static UdpClient Sender(string ip)
     {
         return new UdpClient(new IPEndPoint(IPAddress.Parse(ip), 0));
+    }
+
+    /// <summary>
+    /// Hears what the server broadcasts on the port, beside the server's own socket.
+    /// </summary>
+    public static UdpClient Listener(int port)
+    {
+        UdpClient listener = new UdpClient();
+        listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        listener.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+        listener.Client.ReceiveTimeout = 5000;
+        return listener;
+    }
+
+    public static byte[] Receive(UdpClient listener, int opCode)
+    {
+        IPEndPoint from = null;
+        while (true)
+        {
+            byte[] packet = listener.Receive(ref from);
+            if (packet.Length >= 10 && packet[8] + (packet[9] << 8) == opCode)
+                return packet;
+        }
+    }
+
+    public static string Text(byte[] packet, int offset)
+    {
+        return Encoding.ASCII.GetString(packet, offset, packet.Length - offset).Split('\0')[0];
     }
 
     public Harness Start()
@@ -48,7 +82,7 @@ sealed class Harness : IDisposable
     public static byte[] Packet(int opCode, int length)
     {
         byte[] packet = new byte[length];
-        System.Text.Encoding.ASCII.GetBytes(ArtnetServer.ARTNET_TAG).CopyTo(packet, 0);
+        Encoding.ASCII.GetBytes(ArtnetServer.ARTNET_TAG).CopyTo(packet, 0);
         packet[8] = (byte)(opCode & 0xFF);
         packet[9] = (byte)(opCode >> 8);
         return packet;
@@ -59,8 +93,25 @@ sealed class Harness : IDisposable
         byte[] packet = Packet(0x5000, ArtnetServer.ARTNET_HEADER_LENGTH + values.Length);
         packet[12] = sequence;
         packet[14] = (byte)subnetUniverse;
+        packet[16] = (byte)(values.Length >> 8);
         packet[17] = (byte)values.Length;
         values.CopyTo(packet, ArtnetServer.ARTNET_HEADER_LENGTH);
+        return packet;
+    }
+
+    /// <summary>
+    /// A 239-byte ArtPollReply whose ports take the given subnet/universe bytes as both input and
+    /// output.
+    /// </summary>
+    public static byte[] PollReply(string shortName, string longName, string report, params byte[] ports)
+    {
+        byte[] packet = Packet(0x2100, 239);
+        Encoding.ASCII.GetBytes(shortName).CopyTo(packet, 26);
+        Encoding.ASCII.GetBytes(longName).CopyTo(packet, 44);
+        Encoding.ASCII.GetBytes(report).CopyTo(packet, 108);
+        packet[173] = (byte)ports.Length;
+        ports.CopyTo(packet, 186);
+        ports.CopyTo(packet, 190);
         return packet;
     }
 
