@@ -20,6 +20,16 @@ public class NodeTests
             Assert.Equal("ArtNetominator", Harness.Text(reply, 26));
             Assert.Equal("ArtNetominator is watching you.", Harness.Text(reply, 44));
             Assert.Equal("Input subnet: 0 Output subnet: 0.", Harness.Text(reply, 108));
+            Assert.Equal(0, reply[173]);
+
+            // A universe with traffic in the last tick is announced as a subscribed port.
+            h.Send(Harness.Dmx(0x03, 0, 1));
+            h.Tick();
+            h.Send(Harness.Packet(0x2000, 14));
+            reply = Harness.Receive(listener, 0x2100);
+            Assert.Equal(1, reply[173]);
+            Assert.Equal(0x03, reply[186]);
+            Assert.Equal(0x03, reply[190]);
         }
     }
 
@@ -46,7 +56,7 @@ public class NodeTests
             Assert.Equal("All fine", node.report);
             Assert.Equal(ArtnetServer.DEFAULT_ARTNET_PORT, node.port);
             Assert.Equal("1:2", node.formatInputString());
-            Assert.Contains(node, detected);
+            Assert.Same(node, Assert.Single(detected));
             Assert.Empty(changed);
 
             reply[186] = reply[190] = 0x15;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Xml;
@@ -35,6 +36,17 @@ public class SetupTests
         ArtnetServer server = new ArtnetServer();
         server.start(new List<NetworkAdapter>());
         Assert.StartsWith("No network adapter found.", server.Status.ToString());
+    }
+
+    [Fact]
+    public void StartPassesOverAnAdapterWithoutMacForOneOnNet2()
+    {
+        NetworkAdapter tunnel = new NetworkAdapter { mac = "", ip = "10.0.0.1", ipBytes = new byte[] { 10, 0, 0, 1 }, type = NetworkInterfaceType.Tunnel };
+        NetworkAdapter artnet = new NetworkAdapter { mac = "02AB", ip = "2.0.0.1", ipBytes = new byte[] { 2, 0, 0, 1 }, type = NetworkInterfaceType.Ethernet };
+        ArtnetServer server = new ArtnetServer();
+        server.start(new List<NetworkAdapter> { new NetworkAdapterManager().LoopbackAdapter, tunnel, artnet });
+        Assert.Same(artnet, server.CurNetworkAdapter);
+        server.stop();
     }
 
     [Fact]

@@ -152,8 +152,9 @@ namespace Artnetominator.Controls {
 			int n = 0;
 			if (m_history != null) {
 				byte[] history = m_history.History;
-				// One segment per pixel column, never more than the history can fill.
-				n = Math.Min(width, history.Length - 1);
+				// One segment per pixel column, never more than the history can fill at this zoom
+				// level, the same count that refreshValues draws.
+				n = Math.Min(width, (history.Length - 1) / ZoomOutLevel);
 			}
 
 			if (m_valuesPathFigure.Segments.Count < n) {

@@ -19,6 +19,9 @@ namespace LE2.Model {
 
         private List<NetworkAdapter> m_adapters = new List<NetworkAdapter>();
 
+        // Scans from network-change events run on pool threads; they and the copies take turns.
+        private object m_lockObject = new object();
+
         public NetworkAdapterManager() {
             m_defaultNetworkAdapter = new NetworkAdapter();
 
@@ -45,16 +48,18 @@ namespace LE2.Model {
         }
 
         public void scanForAdapters() {
-            collectNetworkInferfaceInformation();
-            // Each scan builds a new list, so the local-only entry appears exactly once.
-            m_adapters.Insert(0, m_defaultNetworkAdapter);
-            if (AdaptersChange != null)
-                AdaptersChange(m_adapters);
+            lock (m_lockObject) {
+                collectNetworkInferfaceInformation();
+                // Each scan builds a new list, so the local-only entry appears exactly once.
+                m_adapters.Insert(0, m_defaultNetworkAdapter);
+                if (AdaptersChange != null)
+                    AdaptersChange(m_adapters);
+            }
         }
 
         public List<NetworkAdapter> NetworkAdapters {
             // A copy, so callers cannot alter the stored list.
-            get { return new List<NetworkAdapter>(m_adapters); }
+            get { lock (m_lockObject) return new List<NetworkAdapter>(m_adapters); }
         }
 
         public NetworkAdapter LoopbackAdapter {

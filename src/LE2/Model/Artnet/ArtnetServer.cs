@@ -409,7 +409,7 @@ namespace LE2.Model.Artnet {
         {
 		    LE.Model.XmlHelpers.setChildValue(node, "inputSubnet",      InputSubnet);
 		    LE.Model.XmlHelpers.setChildValue(node, "outputSubnet",     OutputSubnet);
-            LE.Model.XmlHelpers.setChildValue(node, "networkAdapter",   CurNetworkAdapter.mac);
+            LE.Model.XmlHelpers.setChildValue(node, "networkAdapter",   CurNetworkAdapter != null ? CurNetworkAdapter.mac : PreferredNetworkAdapterMAC);
 	        LE.Model.XmlHelpers.setChildValue(node, "port",             Port);
 
 	        // write manual entries for artnet nodes 
@@ -946,8 +946,9 @@ namespace LE2.Model.Artnet {
         }
 
         /// <summary>
-        /// The adapter with the saved MAC wins at once; otherwise the last adapter in 2.x.x.x is
-        /// picked, else any adapter that replaces a loopback choice, else the first.
+        /// The adapter with the saved MAC wins at once (an empty saved MAC matches none); otherwise
+        /// the last adapter in 2.x.x.x is picked, else any adapter that replaces a loopback
+        /// choice, else the first.
         /// </summary>
         private void initNetworkAdapters(List<NetworkAdapter> adapters)
         {
@@ -960,7 +961,7 @@ namespace LE2.Model.Artnet {
             NetworkAdapter selectedAdapter = adapters[0];
             foreach (NetworkAdapter adapter in adapters)
             {
-                if (adapter.mac == m_preferredNetworkAdapterMAC)
+                if (m_preferredNetworkAdapterMAC != "" && adapter.mac == m_preferredNetworkAdapterMAC)
                 {
                     selectedAdapter = adapter;
                     break;
@@ -1085,6 +1086,7 @@ namespace LE2.Model.Artnet {
                 return;
             }
             m_inputUniversesStats[universe].counter++;
+            m_inUseInputUniversesStats[universe].counter++;
 
             byte receivedSequenceNumber = (byte)data[DMXPACKET_SEQUENCE_OFFSET];
             byte lastSequenceNumber = m_inputUniversesStats[universe].sequence;
@@ -1340,7 +1342,11 @@ namespace LE2.Model.Artnet {
         {
             // This lookup ignores name and bind index and returns the first node with a matching
             // IP, in key order.
-            ArtnetServerNode retServerNode = m_serverNodes.FirstOrDefault(s => s.Value.ip == ip).Value;
+            ArtnetServerNode retServerNode;
+            lock (m_lockObject)
+            {
+                retServerNode = m_serverNodes.FirstOrDefault(s => s.Value.ip == ip).Value;
+            }
             if (retServerNode == null)
             {
                 retServerNode = getServerNodeByIp(ip, UNKNOWN_NODE_NAME, 0);
@@ -1352,11 +1358,11 @@ namespace LE2.Model.Artnet {
         {
             ArtnetServerNode retServerNode = null;
             string key = keyForNode(ip, longName, bindIndex);
-            if (m_serverNodes.ContainsKey(key))
+            lock (m_lockObject)
             {
-                retServerNode = m_serverNodes[key];
+                m_serverNodes.TryGetValue(key, out retServerNode);
             }
-            else
+            if (retServerNode == null)
             {
                 retServerNode = new ArtnetServerNode();
                 retServerNode.ip = ip;
@@ -1367,16 +1373,24 @@ namespace LE2.Model.Artnet {
                     m_serverNodes.Add(key, retServerNode);
 
                     // Once a named reply arrives for an IP, any placeholder "Unknown" nodes made
-                    // from its DMX traffic are dropped, so the IP is not listed twice.
+                    // from its DMX traffic are dropped and reported disconnected, so the IP is not
+                    // listed twice.
                     if (longName != UNKNOWN_NODE_NAME)
                     {
                         foreach (var match in m_serverNodes.Where(s => s.Value.ip == ip && s.Value.longName == UNKNOWN_NODE_NAME).ToList())
                         {
                             m_serverNodes.Remove(match.Key);
+                            match.Value.isConnected = false;
+                            if (ArtnetNodeChange != null)
+                            {
+                                ArtnetNodeChange(match.Value);
+                            }
                         }
                     }
 
-                    if (this.ArtnetNodeDetected != null)
+                    // A node made from a poll reply is announced by onPollReply once its fields
+                    // are filled in; only placeholders made from DMX traffic are announced here.
+                    if (longName == UNKNOWN_NODE_NAME && this.ArtnetNodeDetected != null)
                     {
                         this.ArtnetNodeDetected(retServerNode);
                     }

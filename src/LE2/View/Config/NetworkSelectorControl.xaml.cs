@@ -123,8 +123,9 @@ namespace LE2.View.Config {
             foreach (var adapter in m_manager.NetworkAdapters) {
                 networkInterfaceBox.Items.Add(adapter);
                 // A preferred-MAC match overrides an earlier current-MAC match; the current MAC
-                // counts only while nothing has matched.
-                if (adapter.mac == m_preferredMAC) {
+                // counts only while nothing has matched. An empty preferred MAC is no choice, so
+                // it matches no adapter, not even one without a physical address.
+                if (m_preferredMAC != "" && adapter.mac == m_preferredMAC) {
                     findTheseAdapter = adapter;
                 } else if (findTheseAdapter == null && adapter.mac == m_curMAC) {
                     findTheseAdapter = adapter;
