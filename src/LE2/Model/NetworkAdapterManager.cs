@@ -49,7 +49,7 @@ namespace LE2.Model {
 
         public void scanForAdapters() {
             lock (m_lockObject) {
-                collectNetworkInferfaceInformation();
+                collectNetworkInterfaceInformation();
                 // Each scan builds a new list, so the local-only entry appears exactly once.
                 m_adapters.Insert(0, m_defaultNetworkAdapter);
                 if (AdaptersChange != null)
@@ -68,7 +68,7 @@ namespace LE2.Model {
         
 
 
-        private void collectNetworkInferfaceInformation() {
+        private void collectNetworkInterfaceInformation() {
 
             var adapters = new List<NetworkAdapter>();
 

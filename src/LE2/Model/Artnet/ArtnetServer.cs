@@ -34,7 +34,7 @@ namespace LE2.Model.Artnet {
             public const string UNKNOWNNAME = "Unknown";
             public bool isNew = true;
             public bool isConnected = true;
-            public DateTime lastPoolReply = DateTime.Now;
+            public DateTime lastPollReply = DateTime.Now;
 
             public string shortName = UNKNOWNNAME;
             public string longName = UNKNOWNNAME;
@@ -271,7 +271,7 @@ namespace LE2.Model.Artnet {
 
         #endregion
 
-        #region NoneBlankingFunction
+        #region NetProperty
         /// <summary>
         /// Changing Net replaces every stats array and universe node list, so references held from
         /// before keep the old objects.
@@ -1183,7 +1183,7 @@ namespace LE2.Model.Artnet {
 
             bool nodeHasChanged = false;
             node.isConnected = true;
-            node.lastPoolReply = DateTime.Now;
+            node.lastPollReply = DateTime.Now;
 
             string reportString = extractStringFromPollReply(data, 108, 64);
 
