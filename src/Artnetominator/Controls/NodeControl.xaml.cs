@@ -15,9 +15,9 @@ namespace Artnetominator.Controls {
 		public NodeControl() {
 			this.InitializeComponent();
 
-			// Sixteen lights, one per channel; Id is also the index into m_controls and
+			// One light per universe; Id is also the index into m_controls and
 			// universeActivities.
-			for(int i = 0; i < 16; ++i) {
+			for(int i = 0; i < ARTNET_SUBNET_UNIVERSES; ++i) {
 				// A range of 0 to 5 matches the activity levels given by setLEDValueFromStats.
 				LEDControl control = new LEDControl(0, 5);
 				control.setLargeSize();
@@ -72,8 +72,8 @@ namespace Artnetominator.Controls {
 		public void update() {
 			nameBox.Content = m_node.longName;
 			ipBox.Content = " (" + m_node.ip;
-			// 6454 is the standard Art-Net port, so only a different port is shown.
-			if(m_node.port != 6454) {
+			// Only a port other than the standard Art-Net port is shown.
+			if(m_node.port != DEFAULT_ARTNET_PORT) {
 				ipBox.Content += ":" + m_node.port;
 			}
 			ipBox.Content += ")";

@@ -42,8 +42,8 @@ namespace Artnetominator.Controls
 
             // init network settings controls
             networkSelectorControl.init(m_networkManager);
-            // 6454 is offered as the default port in the selector.
-            networkSelectorControl.DefaultPort = 6454;
+            // The standard Art-Net port is offered as the default port in the selector.
+            networkSelectorControl.DefaultPort = ArtnetServer.DEFAULT_ARTNET_PORT;
             networkSelectorControl.Adapter = m_server.CurNetworkAdapter;
             networkSelectorControl.Port = m_server.Port;
             // The selector is filled from the server's current state after start, so the server

@@ -31,7 +31,7 @@ namespace Artnetominator.Controls
             this.InitializeComponent();
 
             // init all leds and add into container wrap panel
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ArtnetServer.ARTNET_SUBNETS; i++)
             {
                 // Range 0..5 matches the packet rate scale in setLEDValueFromStats.
                 LEDControl led = new LEDControl(0, 5);

@@ -27,7 +27,7 @@ namespace Artnetominator.Controls
             this.InitializeComponent();
 
             // init all leds and add into container wrap panel
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < ArtnetServer.ARTNET_SUBNET_UNIVERSES; i++)
             {
                 // Range 0..5 matches the packet rate scale in setLEDValueFromStats.
                 LEDControl led = new LEDControl(0, 5);

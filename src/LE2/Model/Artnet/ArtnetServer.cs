@@ -1151,7 +1151,7 @@ namespace LE2.Model.Artnet {
             // A poll reply must reach byte 200, the style code, so anything shorter is ignored.
             if (data.Length < 201) return;
 
-            string shortname = extractStringFromPollReply(data, 26, ARTNET_HEADER_LENGTH);
+            string shortname = extractStringFromPollReply(data, 26, 18);
             string longname = extractStringFromPollReply(data, 44, 64);
             // Our own broadcast reply comes back on the same socket; it is recognised by adapter
             // IP, port and long name, so no node is created for ourselves.
@@ -1432,7 +1432,7 @@ namespace LE2.Model.Artnet {
             fillArtnetHeader(sendData, ArtNetOpCode.ARTNET_OpPoll);
             sendData[10] = ARTNET_PROTOCOL_VERSION_H;
             sendData[11] = ARTNET_PROTOCOL_VERSION_L;
-            sendData[DMXPACKET_SEQUENCE_OFFSET] = 0;
+            sendData[12] = 0;
             sendData[13] = 0;
             broadcast(sendData);
         }
@@ -1506,8 +1506,8 @@ namespace LE2.Model.Artnet {
                     nbSubscribedUniverses++;
                     // Input and output switches get the same value, which is the pairing
                     // onPollReply accepts as a subscription.
-                    sendData[186 + i] = formatSubnetUniverse(InputSubnet, m_subscribedUniverses[i]);
-                    sendData[190 + i] = formatSubnetUniverse(InputSubnet, m_subscribedUniverses[i]);
+                    sendData[ARTNET_SWIN_OFFSET + i] = formatSubnetUniverse(InputSubnet, m_subscribedUniverses[i]);
+                    sendData[ARTNET_SWOUT_OFFSET + i] = formatSubnetUniverse(InputSubnet, m_subscribedUniverses[i]);
                 }
             }
             sendData[172] = 0;
@@ -1521,8 +1521,8 @@ namespace LE2.Model.Artnet {
             else
             {
                 sendData[ARTNET_NBPORTS_OFFSET] = 0;
-                sendData[186] = formatSubnetUniverse(InputSubnet, 0);
-                sendData[190] = formatSubnetUniverse(InputSubnet, 1);
+                sendData[ARTNET_SWIN_OFFSET] = formatSubnetUniverse(InputSubnet, 0);
+                sendData[ARTNET_SWOUT_OFFSET] = formatSubnetUniverse(InputSubnet, 1);
             }
 
             // Style Code
