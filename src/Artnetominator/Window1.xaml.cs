@@ -32,9 +32,7 @@ namespace Artnetominator {
 				"Let me try mine.",
 			};
 			// A new Random per call is fine here since this runs once, when the window is built.
-			int rand = new System.Random().Next(quotes.Length);
-			string result = quotes[rand];
-			return result;
+			return quotes[new System.Random().Next(quotes.Length)];
 		}
 	}
 }

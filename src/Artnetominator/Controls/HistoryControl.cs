@@ -51,14 +51,14 @@ namespace Artnetominator.Controls {
 
 		public int ZoomOutLevel { 	// Set to 2+ when you want to squeeze a piece of history into fewer pixels.
 			get { return m_zoomOutLevel; }
-			set { m_zoomOutLevel = (int) value; }
+			set { m_zoomOutLevel = value; }
 		}
 
 		public void setMinMax(double min, double max) {
 			m_minValue = min;
 			m_maxValue = max;
 			// A zero or inverted span is forced to 1 so the y scaling never divides by zero.
-			m_valueSpan = (double)max - min;
+			m_valueSpan = max - min;
 			if (m_valueSpan <= 0) m_valueSpan = 1;
 		}
 
@@ -105,7 +105,7 @@ namespace Artnetominator.Controls {
 				y = yStep - (int) (((value - m_minValue) / m_valueSpan) * yStep);
 
 				(m_valuesPathFigure.Segments[n - x - 1] as LineSegment).Point =
-						new Point((double) n - x - 1, (double) y);
+						new Point(n - x - 1, y);
 
 				count += step;
 			}
@@ -159,7 +159,7 @@ namespace Artnetominator.Controls {
 
 			if (m_valuesPathFigure.Segments.Count < n) {
 				for (int i = m_valuesPathFigure.Segments.Count; i < n; ++i) {
-					m_valuesPathFigure.Segments.Add(new LineSegment(new Point((double) i, 0), true));
+					m_valuesPathFigure.Segments.Add(new LineSegment(new Point(i, 0), true));
 				}
 			} else {
 				int count = m_valuesPathFigure.Segments.Count - n;

@@ -71,7 +71,7 @@ namespace LE2.Model.Artnet {
                 for (int i = 0; i < universeActivities.Length; ++i)
                 {
                     universeActivities[i].isActive = universeActivities[i].counter != 0;
-                    universeActivities[i].packetsPerSecond = (uint)Math.Round((double)universeActivities[i].counter * (1000.0 / (double)elapsedMs));
+                    universeActivities[i].packetsPerSecond = (uint)Math.Round(universeActivities[i].counter * (1000.0 / elapsedMs));
                     universeActivities[i].hasMultipleSenders = universeActivities[i].senderCounter != 0;
                 }
             }
@@ -191,7 +191,7 @@ namespace LE2.Model.Artnet {
             {
                 isActive = counter != 0;
                 hasMultipleSenders = senderCounter != 0;
-                packetsPerSecond = (uint)Math.Round((double)counter * (1000.0 / (double)elapsedMs));
+                packetsPerSecond = (uint)Math.Round(counter * (1000.0 / elapsedMs));
                 // More than two gaps within one update interval are needed before the universe is
                 // flagged, so a single dropped packet does not raise the flag.
                 sequenceError = sequenceErrors > 2;
@@ -693,11 +693,7 @@ namespace LE2.Model.Artnet {
         private void launchThread()
         {
             m_end = false;
-            ThreadStart ts = new ThreadStart(() =>
-            {
-                receiveThread();
-            });
-            m_receiveThread = new Thread(ts);
+            m_receiveThread = new Thread(receiveThread);
             m_receiveThread.IsBackground = true;
             m_receiveThread.Start();
             m_updateTimer.Start();
@@ -729,7 +725,7 @@ namespace LE2.Model.Artnet {
             for (int i = 0; i < ARTNET_SUBNETS; ++i)
             {
                 m_inputSubnetsStats[i].isActive = m_inputSubnetsStats[i].counter != 0;
-                m_inputSubnetsStats[i].packetsPerSecond = (uint)Math.Round((double)m_inputSubnetsStats[i].counter * (1000.0 / (double)elapsedMs));
+                m_inputSubnetsStats[i].packetsPerSecond = (uint)Math.Round(m_inputSubnetsStats[i].counter * (1000.0 / elapsedMs));
                 m_inputUniversesStats[i].updateStats(elapsedMs);
                 m_outputUniversesStats[i].updateStats(elapsedMs);
             }
@@ -1057,8 +1053,8 @@ namespace LE2.Model.Artnet {
             }
             // Byte 14 packs the subnet in the high nibble and the universe in the low nibble, e.g.
             // 0x23 gives subnet 2, universe 3; byte 15 must match Net or the packet is ignored.
-            int universe = ((int)data[14]) & 0xF;
-            int subnet = ((int)data[14] & 0xF0) >> 4;
+            int universe = data[14] & 0xF;
+            int subnet = (data[14] & 0xF0) >> 4;
             if (data[15] != m_net)
                 return;
             // The subnet counter is bumped before the input-subnet filter, so activity on every
@@ -1074,7 +1070,7 @@ namespace LE2.Model.Artnet {
             }
             // The length is big-endian in bytes 16-17; a zero length falls back to whatever
             // payload follows the header.
-            int dataLength = ((int)data[16] << 8) + (int)data[17];
+            int dataLength = (data[16] << 8) + data[17];
             if (dataLength == 0)
             {
                 dataLength = data.Length - ARTNET_HEADER_LENGTH;
@@ -1088,7 +1084,7 @@ namespace LE2.Model.Artnet {
             m_inputUniversesStats[universe].counter++;
             m_inUseInputUniversesStats[universe].counter++;
 
-            byte receivedSequenceNumber = (byte)data[DMXPACKET_SEQUENCE_OFFSET];
+            byte receivedSequenceNumber = data[DMXPACKET_SEQUENCE_OFFSET];
             byte lastSequenceNumber = m_inputUniversesStats[universe].sequence;
             m_inputUniversesStats[universe].sequence = receivedSequenceNumber;
             // A gap counts as an error only when the number rises by more than one; zero means
@@ -1132,8 +1128,8 @@ namespace LE2.Model.Artnet {
             Buffer.BlockCopy(data, ARTNET_HEADER_LENGTH, senderNode.universeActivities[universe].data, 0, dataLength);
             for (int i = 0; i < 512 && i < dataLength; ++i)
             {
-                m_inputUniversesStats[universe].histories[i].addValueToHistory(data[(i + ARTNET_HEADER_LENGTH)]);
-                senderNode.universeActivities[universe].histories[i].addValueToHistory(data[(i + ARTNET_HEADER_LENGTH)]);
+                m_inputUniversesStats[universe].histories[i].addValueToHistory(data[i + ARTNET_HEADER_LENGTH]);
+                senderNode.universeActivities[universe].histories[i].addValueToHistory(data[i + ARTNET_HEADER_LENGTH]);
             }
         }
 
@@ -1174,7 +1170,7 @@ namespace LE2.Model.Artnet {
 
             // Unlike the DMX length, the reply port is little-endian; zero means the standard
             // port.
-            int artnetPort = (int)data[14] + ((int)data[15] << 8);
+            int artnetPort = data[14] + (data[15] << 8);
             if (artnetPort == 0)
             {
                 artnetPort = DEFAULT_ARTNET_PORT;
